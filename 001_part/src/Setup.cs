@@ -218,6 +218,12 @@ internal class Setup : Form {
         return -1;
     }
 
+    // Read in a method of its own, so that a runtime without StartType fails at this call, inside
+    // EnsureInstallerService's try.
+    static string StartTypeText(ServiceController service) {
+        return service.StartType == ServiceStartMode.Disabled ? "已禁用" : service.StartType.ToString();
+    }
+
     /// <summary>
     /// Tries to start msiserver. It throws only when the start failed and the service is disabled,
     /// and otherwise leaves msiexec to start it on demand. Waits time out quietly and are followed
@@ -227,7 +233,7 @@ internal class Setup : Form {
         var startType = InstallerStartType();
         try {
             using (var service = new ServiceController("msiserver")) {
-                Log("Windows Installer 服务状态：" + service.Status + "，启动类型：" + (service.StartType == ServiceStartMode.Disabled ? "已禁用" : service.StartType.ToString()) + "（注册表 Start=" + startType + "）");
+                Log("Windows Installer 服务状态：" + service.Status + "，启动类型：" + StartTypeText(service) + "（注册表 Start=" + startType + "）");
                 if (service.Status == ServiceControllerStatus.Running) return;
                 if (service.Status == ServiceControllerStatus.StopPending) {
                     try { service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10)); } catch { }
@@ -496,7 +502,7 @@ internal class Setup : Form {
             Log("没有更新登记文件（updates/installed-files.json），无需清理新增程序文件。");
             return new { cleaned = true, removed = new string[0], kept = new string[0] };
         }
-        var prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        var prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var row in rows) {
             var file = Convert.ToString(row["file"]);
             if (!UpdateCore.ManagedPath(file)) {
@@ -837,7 +843,7 @@ internal class Setup : Form {
         // When not already running from the cache, it copies itself there and relaunches with
         // /parent, then exits. That way the uninstaller does not run from the folder it is
         // removing.
-        if (!Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).StartsWith(Path.GetFullPath(Cache) + "\\", StringComparison.OrdinalIgnoreCase)) {
+        if (!Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).StartsWith(Path.GetFullPath(Cache) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
             var copy = Path.Combine(Cache, "Uninstall-" + ThisVersion + ".exe");
             File.Copy(Assembly.GetExecutingAssembly().Location, copy, true);
             var arguments = "/uninstall-root " + Quote(RemovalRoot) + (Has(args, "/quiet") ? " /quiet" : "") + " /cache " + Quote(Cache) + " /parent " + Process.GetCurrentProcess().Id;

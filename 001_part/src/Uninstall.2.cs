@@ -223,7 +223,7 @@ public static class UpdateCore
     public static string Target(string root, string rel)
     {
         if (!ManagedPath(rel)) throw new Exception("更新包试图写入非程序目录：" + rel);
-        string absRoot = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string absRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string target = Path.GetFullPath(Path.Combine(root, rel.Replace('/', '\\')));
         if (!target.StartsWith(absRoot, StringComparison.OrdinalIgnoreCase)) throw new Exception("更新路径越界");
         // Walks from the target's folder up to the install root itself; the length check stops one
@@ -289,7 +289,7 @@ public static class UpdateCore
 
     public static string RecoverInterrupted(string root)
     {
-        string absRoot = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string absRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         try
         {
             string instancePath = Path.Combine(root, "data", "desktop-instance.json");

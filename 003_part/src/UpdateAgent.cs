@@ -5,23 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.IO.Compression;
-public class VerifiedRelease { public string Version, Url, Sha256, Envelope; public long Bytes; public string[] Notes; }
-
-static class UserDataGuard {
-    static bool ConfigFile(string path) { string e = Path.GetExtension(path); return e == ".json" || e == ".sqlite3" || e == ".db" || e == ".dpapi"; }
-    /// <summary>
-    /// The walk stops at any reparse point rather than following links out of the install tree. It
-    /// yields only the extensions that ConfigFile accepts.
-    /// </summary>
-    static IEnumerable<string> Files(string dir) { if ((File.GetAttributes(dir) & FileAttributes.ReparsePoint) != 0) throw new Exception("配置目录包含链接，未继续更新"); foreach (string f in Directory.GetFiles(dir)) { if ((File.GetAttributes(f) & FileAttributes.ReparsePoint) != 0) throw new Exception("配置文件包含链接"); if (ConfigFile(f)) yield return f; } foreach (string sub in Directory.GetDirectories(dir)) foreach (string f in Files(sub)) yield return f; }
-    /// <summary>
-    /// Keys are paths relative to the root. AssertPreserved joins them back onto the root, so the
-    /// trimmed root length must match Path.Combine's separator.
-    /// </summary>
-    public static Dictionary<string,string> Capture(string root) { var r = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase); string[] roots = {"config.json","maintenance_policy.json"}; foreach (string p in roots) { string f=Path.Combine(root,p); if (File.Exists(f)) r[p]=UpdateCore.Hash(f); } string[] dirs={"data","ws","resource_center/data"}; foreach (string d in dirs) { string path=Path.Combine(root,d); if (!Directory.Exists(path)) continue; foreach (string f in Files(path)) r[f.Substring(root.TrimEnd('\\').Length+1)]=UpdateCore.Hash(f); } return r; }
-    public static void AssertPreserved(string root, Dictionary<string,string> before) { foreach (var item in before) { string f=Path.Combine(root,item.Key); if (!File.Exists(f) || UpdateCore.Hash(f)!=item.Value) throw new Exception("更新期间配置或业务数据发生变化，停止确认更新。请核对备份："+item.Key); } }
-}
-
 class UpdateAgent {
     static string Root = "", Receipt = ""; static bool IdentityChecked, RollbackFailed;
     /// <summary>
