@@ -137,7 +137,7 @@ public class UpdateClient {
         Directory.CreateDirectory(directory);
         foreach(string item in new[]{"UpdateAgent.exe"}) File.Copy(Path.Combine(root,item),Path.Combine(directory,item));
         string request=Path.Combine(directory,"request.json");
-        UpdateCore.Save(request,new {resource=root,parent,host,feed=UpdateCore.Feed(root),envelope=Release.Envelope,package=Downloaded});
+        UpdateCore.Save(request,new {root,parent,host,feed=UpdateCore.Feed(root),envelope=Release.Envelope,package=Downloaded});
         Process.Start(new ProcessStartInfo(Path.Combine(directory,"UpdateAgent.exe"),"/apply \"" + request + "\""){
             UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden});
         Phase="installing";
