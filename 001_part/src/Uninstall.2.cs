@@ -340,7 +340,7 @@ public static class UpdateCore
             // A rollback counts as complete only when the main executable exists again.
             if (!File.Exists(restoredExe)) throw new Exception("回滚后缺少主程序 ResourceCenter.exe");
             Save(JournalPath(root), new { phase = "rolled_back", backup = backup, at = DateTime.UtcNow.ToString("o") });
-            Save(Path.Combine(root, "updates", "last-result.json"), new { success = false, target = "上次更新中断，已自动回滚到原版本。", backup = backup, at = DateTime.UtcNow.ToString("o") });
+            Save(Path.Combine(root, "updates", "last-result.json"), new { success = false, message = "上次更新中断，已自动回滚到原版本。", backup = backup, at = DateTime.UtcNow.ToString("o") });
             return "上次软件更新中断，已自动回滚到原版本；可稍后在“软件与更新”重新下载。";
         }
         catch (Exception ex)
@@ -348,7 +348,7 @@ public static class UpdateCore
             // This and the next save are best-effort, so a failing disk cannot hide the message
             // returned to the user.
             try { Save(JournalPath(root), new { phase = "needs_manual", backup = backup, error = ex.Message, at = DateTime.UtcNow.ToString("o") }); } catch { }
-            try { Save(Path.Combine(root, "updates", "last-result.json"), new { success = false, target = "上次更新中断且自动回滚未完成，需要人工恢复，备份位于：" + (backup ?? "(未知)"), at = DateTime.UtcNow.ToString("o") }); } catch { }
+            try { Save(Path.Combine(root, "updates", "last-result.json"), new { success = false, message = "上次更新中断且自动回滚未完成，需要人工恢复，备份位于：" + (backup ?? "(未知)"), at = DateTime.UtcNow.ToString("o") }); } catch { }
             return "上次软件更新中断且自动回滚未完成，需要人工恢复：请保持软件关闭，按备份目录 " + (backup ?? "backups") + " 中的 program 文件夹恢复程序文件，或重装最新 MSI。（详情：" + ex.Message + "）";
         }
     }
