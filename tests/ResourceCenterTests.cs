@@ -115,8 +115,7 @@ public class ResourceCenterTests {
     [Fact]
     public async Task DownloadKeepsOnlyTheExactPackage() {
         byte[] package = Encoding.ASCII.GetBytes("package bytes");
-        string sha;
-        using (var hash = System.Security.Cryptography.SHA256.Create()) sha = BitConverter.ToString(hash.ComputeHash(package)).Replace("-", "").ToLowerInvariant();
+        string sha = Sandbox.Sha256(package);
         var served = new List<(byte[] Body, string Sha256, string Phase)> {
             (package, sha, "downloaded"),
             (Encoding.ASCII.GetBytes("package bytes and more"), sha, "error"),

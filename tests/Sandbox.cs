@@ -23,16 +23,22 @@ public sealed class Sandbox : IDisposable {
         }
     }
 
+    /// <summary>A path under app/; a full path is taken as it is (Path.Combine).</summary>
     public string AppPath(string relative) { return Path.Combine(App, relative); }
 
     public string Write(string relative, string text) {
-        string path = Path.IsPathRooted(relative) ? relative : AppPath(relative);
+        string path = AppPath(relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllText(path, text);
         return path;
     }
 
-    public string Read(string relative) { return File.ReadAllText(Path.IsPathRooted(relative) ? relative : AppPath(relative)); }
+    public string Read(string relative) { return File.ReadAllText(AppPath(relative)); }
+
+    /// <summary>SHA-256 of bytes in UpdateCore.Hash's form: lowercase hex.</summary>
+    public static string Sha256(byte[] data) {
+        using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+    }
 
     /// <summary>Writes values into Mono's registry: hive "CurrentUser" under HOME, "LocalMachine" under machine/.</summary>
     public void Register(string hive, string key, params object[] namesAndValues) {

@@ -73,12 +73,8 @@ public class UpdateAgentTests {
 
     static string Manifest(params string[] files) {
         var rows = new List<object>();
-        foreach (string file in files) rows.Add(new { file, sha256 = Sha("body of " + file) });
+        foreach (string file in files) rows.Add(new { file, sha256 = Sandbox.Sha256(Encoding.UTF8.GetBytes("body of " + file)) });
         return UpdateCore.Json.Serialize(rows);
-    }
-
-    static string Sha(string text) {
-        using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
     }
 
     [Fact]
