@@ -551,7 +551,7 @@ internal class Setup : Form {
         if (uninstall) {
             // Uninstall is refused unless the given directory matches the registered install root,
             // compared as full paths without trailing separators and ignoring case.
-            if (!string.Equals(Path.GetFullPath(root).TrimEnd('\\'), Path.GetFullPath(InstalledRoot()).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(InstalledRoot()) || !string.Equals(Path.GetFullPath(root).TrimEnd('\\'), Path.GetFullPath(InstalledRoot()).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 throw new Exception("未找到与此目录对应的已安装软件，未执行卸载。");
             var product = InstalledProduct();
             source = StagedInstallerSource(product) ?? "";
@@ -618,7 +618,9 @@ internal class Setup : Form {
                     File.Copy(source, retrySource, true);
                     var retryArguments = "/i " + Quote(retrySource) + " /qn /norestart INSTALLFOLDER=" + Quote(root) + " /L*v " + Quote(log) + (sameVersion ? " REINSTALL=ALL REINSTALLMODE=vamus" : "");
                     Log("退出码 " + code + "：按包名 " + retryName + " 重建源并重试一次。");
-                    code = InvokeInstaller(retryArguments, out attempts);
+                    int retryAttempts;
+                    code = InvokeInstaller(retryArguments, out retryAttempts);
+                    attempts += retryAttempts;
                     Log("重试后退出码 " + code);
                 } catch (Exception e) {
                     Log("重建源重试失败：" + e.Message);
@@ -626,7 +628,9 @@ internal class Setup : Form {
             }
         } else if (uninstall && (code == 1603 || code == 1316) && source != "") {
             Log("卸载退出码 " + code + "：改用产品代码卸载重试一次。");
-            code = InvokeInstaller("/x " + InstalledProduct() + " /qn /norestart /L*v " + Quote(log), out attempts);
+            int retryAttempts;
+            code = InvokeInstaller("/x " + InstalledProduct() + " /qn /norestart /L*v " + Quote(log), out retryAttempts);
+            attempts += retryAttempts;
         }
         Log("Windows Installer 退出码 " + code + "（共调用 " + attempts + " 次）：" + DescribeExitCode(code) +
             (code == 1603 && LogContains(log, "1316") ? "；日志出现 1316（源按注册包名解析失败）" : ""));

@@ -81,7 +81,7 @@ internal static class InstallTools {
         foreach (Process process in Process.GetProcessesByName("ResourceCenter")) using (process) {
             try {
                 string root = DirectoryPath(Path.GetDirectoryName(process.MainModule.FileName));
-                if (!roots.Contains(root)) roots.Add(root);
+                if (!roots.Exists(r => string.Equals(r, root, StringComparison.OrdinalIgnoreCase))) roots.Add(root);
             } catch { }
         }
         return roots;

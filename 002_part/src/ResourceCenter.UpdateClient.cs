@@ -41,7 +41,7 @@ public class UpdateClient {
     /// Emit runs on whatever thread calls it, including the download worker thread, so handlers
     /// must handle cross-thread access themselves.
     /// </summary>
-    private void Emit() { if (ce != null) ce(); }
+    private void Emit() { Action handler = ce; if (handler != null) handler(); }
     public object State() {
         return new {
             type="update-state", current=UpdateTrust.CurrentVersion,
