@@ -551,7 +551,8 @@ internal class Setup : Form {
         if (uninstall) {
             // Uninstall is refused unless the given directory matches the registered install root,
             // compared as full paths without trailing separators and ignoring case.
-            if (string.IsNullOrEmpty(InstalledRoot()) || !string.Equals(Path.GetFullPath(root).TrimEnd('\\'), Path.GetFullPath(InstalledRoot()).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            var installed = InstalledRoot();
+            if (string.IsNullOrEmpty(installed) || !string.Equals(Path.GetFullPath(root).TrimEnd('\\'), Path.GetFullPath(installed).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 throw new Exception("未找到与此目录对应的已安装软件，未执行卸载。");
             var product = InstalledProduct();
             source = StagedInstallerSource(product) ?? "";
