@@ -8,12 +8,11 @@ using System.Web.Script.Serialization;
 
 public class UpdateClient {
     private readonly string root;
-    private Action ce;
     /// <summary>
-    /// Handlers are added and removed with a compare-and-swap loop, so concurrent subscribers do
-    /// not overwrite each other's changes to the delegate.
+    /// A field-like event: its handlers are added and removed with a compare-and-swap loop, so
+    /// concurrent subscribers do not overwrite each other's changes to the delegate.
     /// </summary>
-    public event Action Changed { add { Action e = ce, s; do { s = e; Action x = (Action)Delegate.Combine(s,value); e = System.Threading.Interlocked.CompareExchange(ref ce,x,s); } while(e != s);} remove { Action e = ce, s; do { s = e; Action x = (Action)Delegate.Remove(s,value); e = System.Threading.Interlocked.CompareExchange(ref ce,x,s); } while(e != s);} }
+    public event Action Changed;
     public VerifiedRelease Release;
     public int Percent;
     public string Phase = "idle";
@@ -41,7 +40,7 @@ public class UpdateClient {
     /// Emit runs on whatever thread calls it, including the download worker thread, so handlers
     /// must handle cross-thread access themselves.
     /// </summary>
-    private void Emit() { Action handler = ce; if (handler != null) handler(); }
+    private void Emit() { Action handler = Changed; if (handler != null) handler(); }
     public object State() {
         return new {
             type="update-state", current=UpdateTrust.CurrentVersion,
