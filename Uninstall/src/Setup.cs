@@ -35,8 +35,8 @@ internal class Setup : Form {
     readonly Button browse;
     readonly Button next;
     readonly Button cancel;
-    readonly Button components;
-    readonly Button dotnet;
+    readonly Button diagnose;
+    readonly Button downloadWebView2;
     readonly ProgressBar progress;
     readonly CheckBox open;
     bool busy;
@@ -702,8 +702,8 @@ internal class Setup : Form {
         browse = new Button();
         next = new Button();
         cancel = new Button();
-        components = new Button();
-        dotnet = new Button();
+        diagnose = new Button();
+        downloadWebView2 = new Button();
         progress = new ProgressBar();
         open = new CheckBox();
         Text = AppName + (Removing ? " · 卸载向导" : " · 安装向导");
@@ -733,14 +733,14 @@ internal class Setup : Form {
                 if (dialog.ShowDialog(this) == DialogResult.OK) folder.Text = dialog.SelectedPath;
             }
         };
-        components.SetBounds(38, 309, 192, 32);
-        components.Text = "诊断当前软件目录";
-        components.Visible = !Removing;
-        components.Click += delegate { new SupportTool(folder.Text).ShowDialog(this); };
-        dotnet.SetBounds(240, 309, 192, 32);
-        dotnet.Text = "WebView2 官方下载";
-        dotnet.Visible = !Removing;
-        dotnet.Click += delegate { Process.Start("https://developer.microsoft.com/microsoft-edge/webview2/"); };
+        diagnose.SetBounds(38, 309, 192, 32);
+        diagnose.Text = "诊断当前软件目录";
+        diagnose.Visible = !Removing;
+        diagnose.Click += delegate { new SupportTool(folder.Text).ShowDialog(this); };
+        downloadWebView2.SetBounds(240, 309, 192, 32);
+        downloadWebView2.Text = "WebView2 官方下载";
+        downloadWebView2.Visible = !Removing;
+        downloadWebView2.Click += delegate { Process.Start("https://developer.microsoft.com/microsoft-edge/webview2/"); };
         progress.SetBounds(38, 355, 604, 10);
         progress.Style = ProgressBarStyle.Marquee;
         progress.Visible = false;
@@ -756,7 +756,7 @@ internal class Setup : Form {
         cancel.SetBounds(558, 416, 83, 32);
         cancel.Text = "取消";
         cancel.Click += delegate { Close(); };
-        Controls.AddRange(new Control[] { heading, details, environment, folder, browse, components, dotnet, progress, open, next, cancel });
+        Controls.AddRange(new Control[] { heading, details, environment, folder, browse, diagnose, downloadWebView2, progress, open, next, cancel });
         // Closing is blocked while Execute runs so the window is not torn down while msiexec is
         // still working.
         FormClosing += (s, e) => { if (busy) e.Cancel = true; };
@@ -791,7 +791,7 @@ internal class Setup : Form {
             return;
         }
         busy = true;
-        next.Enabled = cancel.Enabled = browse.Enabled = components.Enabled = dotnet.Enabled = false;
+        next.Enabled = cancel.Enabled = browse.Enabled = diagnose.Enabled = downloadWebView2.Enabled = false;
         progress.Visible = true;
         details.Text = Removing ? "正在卸载程序。业务数据会保留，请稍候…" : "正在校验安装包并安装，请稍候…";
         try {
