@@ -39,22 +39,22 @@ class UpdateAgent {
         // Bits 0xF000 of the upper 16 attribute bits hold the Unix file type, and 0xA000 marks a
         // symlink. The limits are 4096 entries and 1610612736 bytes (1.5 GiB) uncompressed,
         // counted before each file is written.
-        using (ZipArchive a=ZipFile.OpenRead(zip)) { if (a.Entries.Count > 4096) throw new Exception("更新文件过多"); foreach (ZipArchiveEntry e in a.Entries) { string n=e.FullName; if (n.EndsWith("/")) continue; int slash=n.IndexOf('/'); if (slash<1) throw new Exception("更新包目录结构无效"); string r=n.Substring(slash+1); if (!seen.Add(r) || !UpdateCore.ManagedPath(r) || (((e.ExternalAttributes>>16)&0xF000)==0xA000)) throw new Exception("更新包含越界、重复或链接文件"); total+=e.Length; if (total > 1610612736L) throw new Exception("更新解压体积超出限制"); string target=UpdateCore.Target(stage,r); Directory.CreateDirectory(Path.GetDirectoryName(target)); e.ExtractToFile(target); } }
+        using (ZipArchive archive=ZipFile.OpenRead(zip)) { if (archive.Entries.Count > 4096) throw new Exception("更新文件过多"); foreach (ZipArchiveEntry e in archive.Entries) { string n=e.FullName; if (n.EndsWith("/")) continue; int slash=n.IndexOf('/'); if (slash<1) throw new Exception("更新包目录结构无效"); string r=n.Substring(slash+1); if (!seen.Add(r) || !UpdateCore.ManagedPath(r) || (((e.ExternalAttributes>>16)&0xF000)==0xA000)) throw new Exception("更新包含越界、重复或链接文件"); total+=e.Length; if (total > 1610612736L) throw new Exception("更新解压体积超出限制"); string target=UpdateCore.Target(stage,r); Directory.CreateDirectory(Path.GetDirectoryName(target)); e.ExtractToFile(target); } }
         // The extracted files must equal the manifest entries plus MANIFEST.json itself. Any extra
         // or missing file is rejected even if every listed hash matches.
         var manifest=Manifest(Path.Combine(stage,"MANIFEST.json")); if (seen.Count!=manifest.Count+1 || !seen.Contains("MANIFEST.json")) throw new Exception("更新包包含未登记文件"); foreach (var item in manifest) { string f=UpdateCore.Target(stage,item.Key); if (!File.Exists(f)||UpdateCore.Hash(f)!=Convert.ToString(item.Value["sha256"])) throw new Exception("更新程序文件校验失败"); } return manifest;
     }
-    static void Apply(string request) {
+    static void Apply(string requestPath) {
         // The receipt path is set only after the identity check passes. Failures before that point
         // write no result file and never restart the program.
-        var a=UpdateCore.Object(File.ReadAllText(request)); Root=Path.GetFullPath(Convert.ToString(a["root"])).TrimEnd('\\'); var installOrigin=UpdateCore.Object(File.ReadAllText(Path.Combine(Root,"data","install-origin.json"))); if (Convert.ToString(installOrigin["family"])!="XianyuResourceCenter.Desktop" || !Path.GetFullPath(Convert.ToString(installOrigin["root"])).TrimEnd('\\').Equals(Root,StringComparison.OrdinalIgnoreCase)) throw new Exception("安装目录身份不符"); IdentityChecked=true; Receipt=Path.Combine(Root,"updates","last-result.json");
+        var request=UpdateCore.Object(File.ReadAllText(requestPath)); Root=Path.GetFullPath(Convert.ToString(request["root"])).TrimEnd('\\'); var installOrigin=UpdateCore.Object(File.ReadAllText(Path.Combine(Root,"data","install-origin.json"))); if (Convert.ToString(installOrigin["family"])!="XianyuResourceCenter.Desktop" || !Path.GetFullPath(Convert.ToString(installOrigin["root"])).TrimEnd('\\').Equals(Root,StringComparison.OrdinalIgnoreCase)) throw new Exception("安装目录身份不符"); IdentityChecked=true; Receipt=Path.Combine(Root,"updates","last-result.json");
         // The package is hashed again after download so that a file changed since verification is
         // refused.
-        VerifiedRelease release=UpdateCore.Verify(Convert.ToString(a["envelope"]),Convert.ToString(a["feed"]),true); if (release==null) throw new Exception("更新不是新版本"); string zip=Convert.ToString(a["package"]); if (new FileInfo(zip).Length!=release.Bytes || UpdateCore.Hash(zip)!=release.Sha256) throw new Exception("更新包已变化，未执行替换");
+        VerifiedRelease release=UpdateCore.Verify(Convert.ToString(request["envelope"]),Convert.ToString(request["feed"]),true); if (release==null) throw new Exception("更新不是新版本"); string zip=Convert.ToString(request["package"]); if (new FileInfo(zip).Length!=release.Bytes || UpdateCore.Hash(zip)!=release.Sha256) throw new Exception("更新包已变化，未执行替换");
         // The check is 256 MiB plus six times the package size. A 100 MiB package needs about 856
         // MiB free on the install drive, covering staging, backups and the replaced files.
-        string stage=Path.Combine(Path.GetDirectoryName(request),"verified"); Directory.CreateDirectory(stage); var drive=new DriveInfo(Path.GetPathRoot(Root)); if (drive.AvailableFreeSpace < 268435456L + release.Bytes*6) throw new Exception("可用空间不足，请先预留下载、解压与备份空间");
-        var expected=ExtractVerified(zip,stage); WaitProcess(Convert.ToInt32(a["parent"])); WaitProcess(Convert.ToInt32(a["host"]));
+        string stage=Path.Combine(Path.GetDirectoryName(requestPath),"verified"); Directory.CreateDirectory(stage); var drive=new DriveInfo(Path.GetPathRoot(Root)); if (drive.AvailableFreeSpace < 268435456L + release.Bytes*6) throw new Exception("可用空间不足，请先预留下载、解压与备份空间");
+        var expected=ExtractVerified(zip,stage); WaitProcess(Convert.ToInt32(request["parent"])); WaitProcess(Convert.ToInt32(request["host"]));
         // The snapshot is taken only after both processes have exited, so the program cannot still
         // be writing to its data during the comparison.
         var before=UserDataGuard.Capture(Root);
@@ -84,8 +84,8 @@ class UpdateAgent {
         // during the update also triggers a rollback.
         try { foreach (var item in expected) { string f=UpdateCore.Target(Root,item.Key); if (!File.Exists(f)||UpdateCore.Hash(f)!=Convert.ToString(item.Value["sha256"])) throw new Exception("替换后的程序文件校验失败："+item.Key); } if (UpdateCore.Hash(UpdateCore.Target(Root,"MANIFEST.json"))!=UpdateCore.Hash(UpdateCore.Target(stage,"MANIFEST.json"))) throw new Exception("替换后的程序清单校验失败"); UserDataGuard.AssertPreserved(Root,before); }
         catch (Exception ex) { try { Rollback(backup,incoming,created,obsolete); UpdateCore.Journal(Root,"rolled_back",new { backup }); } catch { RollbackFailed=true; UpdateCore.Journal(Root,"needs_manual",new { backup }); throw new Exception("更新失败且程序回滚未完整完成。请从备份恢复："+backup); } throw new Exception("更新校验未通过，原程序已回滚："+ex.Message); }
-        var installedCreated=created.Select(rel=>(object)new { file=rel, sha256=UpdateCore.Hash(UpdateCore.Target(Root,rel)) }).ToList();
-        var installedReplaced=replaced.Select(rel=>(object)new { file=rel, sha256=UpdateCore.Hash(UpdateCore.Target(Root,rel)) }).ToList();
+        var installedCreated=created.Select(rel=>new { file=rel, sha256=UpdateCore.Hash(UpdateCore.Target(Root,rel)) }).ToList();
+        var installedReplaced=replaced.Select(rel=>new { file=rel, sha256=UpdateCore.Hash(UpdateCore.Target(Root,rel)) }).ToList();
         UpdateCore.AppendInstalledFiles(Root,new { version=release.Version, time=DateTime.UtcNow.ToString("o"), backup, created=installedCreated.ToArray(), replaced=installedReplaced.ToArray(), removed=obsolete.ToArray() });
         UpdateCore.Journal(Root,"committed",new { version=release.Version, stage, backup }); PruneBackups(backup);
         UpdateCore.Save(Receipt,new { ok=true,version=release.Version,message="软件已更新，配置与业务数据保留并校验",preserved=before.Count,backup=backup,time=DateTime.UtcNow.ToString("o") });
