@@ -259,7 +259,7 @@ internal static class DesktopLifecycle {
                 // Files longer than 4096 chars are treated as no stop request instead of being cut
                 // short.
                 if(length>4096) return false;
-                var serializer=new System.Web.Script.Serialization.JavaScriptSerializer {
+                var serializer=new JavaScriptSerializer {
                     MaxJsonLength=4096, RecursionLimit=4
                 };
                 var data=serializer.Deserialize<Dictionary<string,object>>(

@@ -64,8 +64,7 @@ internal static class InstallTools {
         // Reads both registry views and returns the first non-blank entry, checking the 64-bit
         // view first. An unusable path still throws from DirectoryPath instead of falling through
         // to the 32-bit view.
-        RegistryView[] views = new[] { RegistryView.Registry64, RegistryView.Registry32 };
-        foreach (RegistryView view in views) using (RegistryKey hive = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view)) using (RegistryKey key = hive.OpenSubKey("Software\\XianyuResourceCenter")) {
+        foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 }) using (RegistryKey hive = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, view)) using (RegistryKey key = hive.OpenSubKey("Software\\XianyuResourceCenter")) {
             string value = Convert.ToString(key == null ? null : key.GetValue("InstallDir"));
             if (!string.IsNullOrWhiteSpace(value)) return DirectoryPath(value);
         }
@@ -188,7 +187,7 @@ internal class SupportTool : Form {
         string registered = "";
         try { registered = InstallTools.RegisteredRoot(); output.AppendLine("安装登记目录：" + (registered == "" ? "未登记（可能使用便携版）" : registered)); }
         catch (Exception exc) { output.AppendLine("安装登记目录异常：" + exc.Message); }
-        List<string> running = new List<string>(InstallTools.RunningRoots());
+        List<string> running = InstallTools.RunningRoots();
         foreach (string path in running) output.AppendLine("运行中目录：" + path + " / 版本 " + InstallTools.VersionAt(path));
         // An invalid selected folder throws here and aborts the whole report. The sections above
         // and below catch their own errors.
@@ -233,16 +232,16 @@ internal class SupportTool : Form {
         refresh.Enabled = save.Enabled = false;
         // The folder text is copied before Task.Run because the worker thread must not read the
         // TextBox.
-        try { string root = folder.Text; report.Text = await System.Threading.Tasks.Task.Run(() => Collect(root)); }
+        try { string root = folder.Text; report.Text = await Task.Run(() => Collect(root)); }
         catch(Exception exc) { report.Text = "诊断失败：" + exc.Message; }
         finally { refresh.Enabled = save.Enabled = true; }
     }
     [STAThread] public static int Main(string[] args) {
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         // By default the tool assumes it sits two levels below the app folder.
-        string base_ = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
-        string selected = base_;
-        try { selected = InstallTools.SuggestedRoot(base_); } catch { }
+        string appFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", ".."));
+        string selected = appFolder;
+        try { selected = InstallTools.SuggestedRoot(appFolder); } catch { }
         // /report <output> [folder] writes the report without showing a window. If no folder is
         // given, it uses the suggested root.
         if (args.Length>=2 && args[0]=="/report") { File.WriteAllText(args[1], Collect(args.Length>=3?args[2]:selected), new UTF8Encoding(true)); return 0; }

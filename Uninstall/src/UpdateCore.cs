@@ -312,9 +312,9 @@ public static class UpdateCore
         string backup = journal.ContainsKey("backup") ? Convert.ToString(journal["backup"]) : null;
         if (phase == "needs_manual") return "上次软件更新中断且未能自动回滚，需要人工恢复：请保持软件关闭，按备份目录 " + (backup ?? "backups") + " 中的 program 文件夹恢复程序文件，或重装最新 MSI。";
         var files = new List<string>(); var created = new List<string>(); var removed = new List<string>();
-        if (journal.ContainsKey("files")) foreach (object o in (System.Collections.IEnumerable)journal["files"]) { object item = o; files.Add(Convert.ToString(item)); }
-        if (journal.ContainsKey("created")) foreach (object o in (System.Collections.IEnumerable)journal["created"]) { object item = o; created.Add(Convert.ToString(item)); }
-        if (journal.ContainsKey("removed")) foreach (object o in (System.Collections.IEnumerable)journal["removed"]) { object item = o; removed.Add(Convert.ToString(item)); }
+        if (journal.ContainsKey("files")) foreach (object o in (System.Collections.IEnumerable)journal["files"]) files.Add(Convert.ToString(o));
+        if (journal.ContainsKey("created")) foreach (object o in (System.Collections.IEnumerable)journal["created"]) created.Add(Convert.ToString(o));
+        if (journal.ContainsKey("removed")) foreach (object o in (System.Collections.IEnumerable)journal["removed"]) removed.Add(Convert.ToString(o));
         // Any phase before backup_ready means no program file was replaced yet, so it is enough to
         // mark the journal rolled back.
         if (phase != "backup_ready" && phase != "applying" && phase != "verify")
